@@ -17,6 +17,8 @@ namespace ServerStandIn
             Int32 portUDP = 5010;
             TcpListener serverTCP = new TcpListener(IPAddress.Any, portTCP);
             UdpClient serverUDP = new UdpClient(portUDP);
+            // A larger buffer holds the 300 datagrams of mode 4 while each is printed.
+            serverUDP.Client.ReceiveBufferSize = 1 << 20;
             serverTCP.Start();
             // Datagrams are received on their own thread, so both servers listen at once.
             new Thread(() => ReceiveDatagrams(serverUDP)).Start();
