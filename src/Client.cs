@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 
@@ -77,9 +78,9 @@ namespace ClientApplicationLab4
                 // TCP SENDER
                 if (option.Equals('1') || option.Equals('2'))
                 {
-                    TcpClient client = new TcpClient(server, portTCP);
+                    using TcpClient client = new TcpClient(server, portTCP);
                     Byte[] data = GetData(option);
-                    NetworkStream stream = client.GetStream();
+                    using NetworkStream stream = client.GetStream();
 
                     // With mode1, send all 100 messages in a single write
                     if (option.Equals('1'))
@@ -105,7 +106,7 @@ namespace ClientApplicationLab4
                 {
                     // Giving the host here sets a default remote endpoint, which lets Send be
                     // called without an address.
-                    UdpClient clientUDP = new UdpClient(server, portUDP);
+                    using UdpClient clientUDP = new UdpClient(server, portUDP);
                     Byte[] data = GetData(option);
                     // With mode3, send all 300 messages in a single datagram.
                     if (option.Equals('3'))
@@ -133,9 +134,13 @@ namespace ClientApplicationLab4
             {
                 Console.WriteLine("SocketException: {0}. Please ensure both servers are running.", e);
             }
+            catch (IOException e)
+            {
+                Console.WriteLine("IOException: {0}", e);
+            }
 
-            // Also printed after a caught socket or null-argument error. Other exceptions are not
-            // caught here.
+            // Also printed after a caught socket, I/O or null-argument error. Other exceptions are
+            // not caught here.
             Console.WriteLine("Done sending data...");
         }
 

@@ -63,6 +63,25 @@ namespace ClientApplicationLab4.Tests
             Assert.EndsWith("Done sending data..." + Environment.NewLine, output);
         }
 
+        [Fact]
+        public void ResetConnectionPrintsTheErrorAndDone()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 5000);
+            listener.Start();
+            try
+            {
+                // Accept and reset at once, so mode 2's writes fail midway.
+                Task.Run(() => listener.AcceptTcpClient().Client.Close(0));
+                string output = RunClient("127.0.0.1\n2\n");
+                Assert.Contains("IOException", output);
+                Assert.EndsWith("Done sending data..." + Environment.NewLine, output);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
         private static string Copies(string message, int count)
         {
             return string.Concat(Enumerable.Repeat(message, count));
