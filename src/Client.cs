@@ -15,7 +15,7 @@ namespace ClientApplicationLab4
             {
                 Console.WriteLine("Please enter the interface IP address : ");
                 ipAddress = Console.ReadLine();
-            } while (checkIfIpValidFormat(ipAddress));
+            } while (checkIfIpInvalidFormat(ipAddress));
             char option = '1';
             do
             {
@@ -24,12 +24,12 @@ namespace ClientApplicationLab4
                 // Empty input becomes '0', which the mode check rejects, so input[0] is never read
                 // on an empty string.
                 option = string.IsNullOrEmpty(input) ? '0' : input[0];
-            } while (checkIfModeExists(option));
+            } while (checkIfModeInvalid(option));
             Connect(ipAddress, option);
         }
 
         // Check if secret mode is valid
-        private static bool checkIfModeExists(char option)
+        private static bool checkIfModeInvalid(char option)
         {
             // Returns true for anything but '1' to '4', which keeps the mode prompt repeating.
             bool isInvalid = false;
@@ -41,7 +41,7 @@ namespace ClientApplicationLab4
         }
 
         // User entered address must be valid.
-        private static bool checkIfIpValidFormat(string ipAddress)
+        private static bool checkIfIpInvalidFormat(string ipAddress)
         {
             // Returns true when the address is invalid, so the loop in Main repeats until this
             // gives false.
